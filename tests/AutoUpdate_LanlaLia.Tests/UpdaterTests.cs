@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Sockets;
+using System.Text;
 using Xunit;
 
 // The tests share port 80, so they run one at a time.
@@ -20,6 +21,7 @@ namespace AutoUpdate_LanlaLia.Tests
 
         readonly string _dir = Directory.CreateTempSubdirectory("updater-").FullName;
         readonly List<Process> _processes = new List<Process>();
+        readonly StringBuilder _served = new StringBuilder();
         string Game => Path.Combine(_dir, "GAME");
         string Served => Path.Combine(_dir, "srv", "autoupdate");
 
@@ -44,6 +46,7 @@ namespace AutoUpdate_LanlaLia.Tests
 
             Assert.Contains("Connect to Global!", output);
             Assert.Equal("YGOnline.exe -u player", WaitForLine(Path.Combine(Game, "Client", "started.txt")));
+            lock (_served) Assert.Contains("GET /autoupdate/yb_zalrotec_size.txt", _served.ToString());
         }
 
         [Fact]
@@ -93,19 +96,20 @@ namespace AutoUpdate_LanlaLia.Tests
             var updater = StartUpdater();
             var window = "";
             var deadline = DateTime.Now + Limit;
-            while (window == "" && DateTime.Now < deadline)
+            while (!updater.WaitForExit(500) && DateTime.Now < deadline)
             {
-                Thread.Sleep(500);
                 window = Output(Start("xdotool", "search", "--name", "^Yulgang Login$")).Split('\n')[0];
+                if (window != "") Output(Start("xdotool", "windowfocus", "--sync", window, "key", "Return"));
             }
             Assert.NotEqual("", window);
-            Output(Start("xdotool", "windowfocus", "--sync", window, "key", "Return"));
-            Assert.True(updater.WaitForExit((int)Limit.TotalMilliseconds), "the updater did not end after the box");
+            Assert.True(updater.HasExited, "the updater did not end after the box");
         }
 
         void Serve(string address)
         {
-            Start("bash", Path.Combine(Root, "stubs/update-server.sh"), Path.Combine(_dir, "srv"), address);
+            var server = Start("bash", Path.Combine(Root, "stubs/update-server.sh"), Path.Combine(_dir, "srv"), address);
+            server.ErrorDataReceived += (_, e) => { lock (_served) _served.AppendLine(e.Data); };
+            server.BeginErrorReadLine();
             var deadline = DateTime.Now + Limit;
             while (true)
             {
@@ -129,7 +133,7 @@ namespace AutoUpdate_LanlaLia.Tests
 
         Process Start(string file, params string[] args)
         {
-            var info = new ProcessStartInfo(file, args) { RedirectStandardOutput = true, WorkingDirectory = _dir };
+            var info = new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = _dir };
             info.Environment["MONO_IOMAP"] = "all";
             var process = Process.Start(info)!;
             _processes.Add(process);
@@ -162,6 +166,7 @@ namespace AutoUpdate_LanlaLia.Tests
             foreach (var process in _processes)
             {
                 if (!process.HasExited) process.Kill(true);
+                process.WaitForExit();
             }
             Directory.Delete(_dir, true);
         }
