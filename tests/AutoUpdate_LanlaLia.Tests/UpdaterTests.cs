@@ -98,7 +98,7 @@ namespace AutoUpdate_LanlaLia.Tests
             var deadline = DateTime.Now + Limit;
             while (!updater.WaitForExit(500) && DateTime.Now < deadline)
             {
-                window = Output(Start("xdotool", "search", "--name", "^Yulgang Login$")).Split('\n')[0];
+                if (window == "") window = Output(Start("xdotool", "search", "--name", "^Yulgang Login$")).Split('\n')[0];
                 if (window != "") Output(Start("xdotool", "windowfocus", "--sync", window, "key", "Return"));
             }
             Assert.NotEqual("", window);
