@@ -23,18 +23,19 @@ namespace AutoUpdate_LanlaLia.Tests
         readonly List<Process> _processes = new List<Process>();
         readonly StringBuilder _served = new StringBuilder();
         string Game => Path.Combine(_dir, "GAME");
+        string Client => Path.Combine(Game, "Client");
         string Served => Path.Combine(_dir, "srv", "autoupdate");
 
         public UpdaterTests()
         {
-            Directory.CreateDirectory(Path.Combine(Game, "Client"));
+            Directory.CreateDirectory(Client);
             Directory.CreateDirectory(Served);
-            File.Copy(Path.Combine(Root, "src/bin/Debug/net48/AutoUpdate_LanlaLia.exe"), Path.Combine(Game, "Client", "AutoUpdate_LanlaLia.exe"));
-            File.Copy(StandIn, Path.Combine(Game, "Client", "YGOnline.exe"));
+            File.Copy(Path.Combine(Root, "src/bin/Debug/net48/AutoUpdate_LanlaLia.exe"), Path.Combine(Client, "AutoUpdate_LanlaLia.exe"));
+            File.Copy(StandIn, Path.Combine(Client, "YGOnline.exe"));
             File.Copy(StandIn, Path.Combine(Game, "YulgangLogin.exe"));
             File.Copy(StandIn, Path.Combine(Served, "YulgangLogin.exe"));
             File.WriteAllText(Path.Combine(Served, "yb_zalrotec.dll"), "library");
-            File.Copy(Path.Combine(Served, "yb_zalrotec.dll"), Path.Combine(Game, "Client", "yb_zalrotec.dll"));
+            File.Copy(Path.Combine(Served, "yb_zalrotec.dll"), Path.Combine(Client, "yb_zalrotec.dll"));
         }
 
         [Fact]
@@ -45,7 +46,7 @@ namespace AutoUpdate_LanlaLia.Tests
             var output = Run("-u", "player");
 
             Assert.Contains("Connect to Global!", output);
-            Assert.Equal("YGOnline.exe -u player", WaitForLine(Path.Combine(Game, "Client", "started.txt")));
+            Assert.Equal("YGOnline.exe -u player", WaitForLine(Path.Combine(Client, "started.txt")));
             lock (_served) Assert.Contains("GET /autoupdate/yb_zalrotec_size.txt", _served.ToString());
         }
 
@@ -59,10 +60,10 @@ namespace AutoUpdate_LanlaLia.Tests
 
             Assert.Contains("Connect to VN!", output);
             Assert.Contains("Vao lai game!", output);
-            Assert.Equal(File.ReadAllBytes(Path.Combine(Served, "yb_zalrotec.dll")), File.ReadAllBytes(Path.Combine(Game, "Client", "yb_zalrotec.dll")));
-            Assert.False(File.Exists(Path.Combine(Game, "Client", "yb_zalrotec_Temp.dll")));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Served, "yb_zalrotec.dll")), File.ReadAllBytes(Path.Combine(Client, "yb_zalrotec.dll")));
+            Assert.False(File.Exists(Path.Combine(Client, "yb_zalrotec_Temp.dll")));
             Thread.Sleep(1000);
-            Assert.False(File.Exists(Path.Combine(Game, "Client", "started.txt")));
+            Assert.False(File.Exists(Path.Combine(Client, "started.txt")));
         }
 
         [Fact]
@@ -90,9 +91,9 @@ namespace AutoUpdate_LanlaLia.Tests
         public void WithoutServerTheClientStartsAndWithoutClientAnErrorBoxShows()
         {
             Run("offline");
-            Assert.Equal("YGOnline.exe offline", WaitForLine(Path.Combine(Game, "Client", "started.txt")));
+            Assert.Equal("YGOnline.exe offline", WaitForLine(Path.Combine(Client, "started.txt")));
 
-            File.Delete(Path.Combine(Game, "Client", "YGOnline.exe"));
+            File.Delete(Path.Combine(Client, "YGOnline.exe"));
             var updater = StartUpdater();
             var window = "";
             var deadline = DateTime.Now + Limit;
@@ -126,7 +127,7 @@ namespace AutoUpdate_LanlaLia.Tests
 
         Process StartUpdater(params string[] args)
         {
-            return Start("mono", new[] { Path.Combine(Game, "Client", "AutoUpdate_LanlaLia.exe") }.Concat(args).ToArray());
+            return Start("mono", new[] { Path.Combine(Client, "AutoUpdate_LanlaLia.exe") }.Concat(args).ToArray());
         }
 
         string Run(params string[] args) => Output(StartUpdater(args));
