@@ -94,6 +94,10 @@ namespace AutoUpdate_LanlaLia
                     {
                         Thread.Sleep(50);
                     }
+                    if (UpdateStatus == 1)
+                    {
+                        throw new WebException("Download Error");
+                    }
                     //Copy File lại
                     Thread.Sleep(500);
                     if (File.Exists($@"{subPath}\Client\yb_zalrotec.dll"))
@@ -134,6 +138,10 @@ namespace AutoUpdate_LanlaLia
                     while (UpdateStatus == 0)
                     {
                         Thread.Sleep(50);
+                    }
+                    if (UpdateStatus == 1)
+                    {
+                        throw new WebException("Download Error");
                     }
 
                     var ffs = new[]
@@ -223,7 +231,7 @@ namespace AutoUpdate_LanlaLia
                 arguments = lists.ToArray();
                 var p = new Process();
                 p.StartInfo.FileName = "YGOnline.exe";
-                p.StartInfo.Arguments = string.Join(" ", arguments);
+                p.StartInfo.Arguments = string.Join(" ", Array.ConvertAll(arguments, a => a.Contains(" ") ? $"\"{a}\"" : a));
                 p.Start();
             }
             else

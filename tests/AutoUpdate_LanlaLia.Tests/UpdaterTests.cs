@@ -64,6 +64,13 @@ namespace AutoUpdate_LanlaLia.Tests
             Assert.False(File.Exists(Path.Combine(Client, "yb_zalrotec_Temp.dll")));
             Thread.Sleep(1000);
             Assert.False(File.Exists(Path.Combine(Client, "started.txt")));
+
+            // A failed download keeps the old library and starts the client.
+            File.WriteAllText(Path.Combine(Client, "yb_zalrotec.dll"), "old library");
+            File.Delete(Path.Combine(Served, "yb_zalrotec.dll"));
+            Run();
+            Assert.Equal("old library", File.ReadAllText(Path.Combine(Client, "yb_zalrotec.dll")));
+            Assert.StartsWith("YGOnline.exe", WaitForLine(Path.Combine(Client, "started.txt")));
         }
 
         [Fact]
@@ -85,6 +92,13 @@ namespace AutoUpdate_LanlaLia.Tests
             Assert.All(old, name => Assert.False(File.Exists(Path.Combine(Game, name)), name));
             Assert.Equal(File.ReadAllBytes(Path.Combine(Served, "YulgangLogin.exe")), File.ReadAllBytes(Path.Combine(Game, "YulgangLogin.exe")));
             Assert.StartsWith("YulgangLogin.exe", WaitForLine(Path.Combine(Game, "started.txt")));
+
+            // A failed download keeps the old login program and starts the client.
+            File.WriteAllText(Path.Combine(Game, "YulgangLogin.exe"), "old login");
+            File.Delete(Path.Combine(Served, "YulgangLogin.exe"));
+            Run();
+            Assert.Equal("old login", File.ReadAllText(Path.Combine(Game, "YulgangLogin.exe")));
+            Assert.StartsWith("YGOnline.exe", WaitForLine(Path.Combine(Client, "started.txt")));
         }
 
         [Fact]
