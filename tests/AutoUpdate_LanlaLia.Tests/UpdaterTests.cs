@@ -65,12 +65,7 @@ namespace AutoUpdate_LanlaLia.Tests
             Thread.Sleep(1000);
             Assert.False(File.Exists(Path.Combine(Client, "started.txt")));
 
-            // A failed download keeps the old library and starts the client.
-            File.WriteAllText(Path.Combine(Client, "yb_zalrotec.dll"), "old library");
-            File.Delete(Path.Combine(Served, "yb_zalrotec.dll"));
-            Run();
-            Assert.Equal("old library", File.ReadAllText(Path.Combine(Client, "yb_zalrotec.dll")));
-            Assert.StartsWith("YGOnline.exe", WaitForLine(Path.Combine(Client, "started.txt")));
+            FailedDownloadKeepsTheOldFileAndStartsTheClient(Path.Combine(Client, "yb_zalrotec.dll"));
         }
 
         [Fact]
@@ -93,12 +88,7 @@ namespace AutoUpdate_LanlaLia.Tests
             Assert.Equal(File.ReadAllBytes(Path.Combine(Served, "YulgangLogin.exe")), File.ReadAllBytes(Path.Combine(Game, "YulgangLogin.exe")));
             Assert.StartsWith("YulgangLogin.exe", WaitForLine(Path.Combine(Game, "started.txt")));
 
-            // A failed download keeps the old login program and starts the client.
-            File.WriteAllText(Path.Combine(Game, "YulgangLogin.exe"), "old login");
-            File.Delete(Path.Combine(Served, "YulgangLogin.exe"));
-            Run();
-            Assert.Equal("old login", File.ReadAllText(Path.Combine(Game, "YulgangLogin.exe")));
-            Assert.StartsWith("YGOnline.exe", WaitForLine(Path.Combine(Client, "started.txt")));
+            FailedDownloadKeepsTheOldFileAndStartsTheClient(Path.Combine(Game, "YulgangLogin.exe"));
         }
 
         [Fact]
@@ -118,6 +108,16 @@ namespace AutoUpdate_LanlaLia.Tests
             }
             Assert.NotEqual("", window);
             Assert.True(updater.HasExited, "the updater did not end after the box");
+        }
+
+        /// <summary>Removes the served copy of the game's file, so that its download fails, and runs the updater.</summary>
+        void FailedDownloadKeepsTheOldFileAndStartsTheClient(string file)
+        {
+            File.WriteAllText(file, "old");
+            File.Delete(Path.Combine(Served, Path.GetFileName(file)));
+            Run();
+            Assert.Equal("old", File.ReadAllText(file));
+            Assert.StartsWith("YGOnline.exe", WaitForLine(Path.Combine(Client, "started.txt")));
         }
 
         void Serve(string address)
