@@ -116,10 +116,10 @@ namespace AutoUpdate_LanlaLia
                 if (serverLoginSize != currentLoginSize)
                 {
                     //Tắt các tiến trình Login đang chạy
-                    var ffs2 = new[] { "YulgangLogin_New", "YulgangLogin_Old", "YulgangLogin", "Login" };
-                    foreach (var ff in ffs2)
+                    var loginProcessNames = new[] { "YulgangLogin_New", "YulgangLogin_Old", "YulgangLogin", "Login" };
+                    foreach (var processName in loginProcessNames)
                     {
-                        foreach (var p in Process.GetProcessesByName(ff))
+                        foreach (var p in Process.GetProcessesByName(processName))
                         {
                             p.Kill();
                         }
@@ -144,7 +144,7 @@ namespace AutoUpdate_LanlaLia
                         throw new WebException("Download Error");
                     }
 
-                    var ffs = new[]
+                    var oldLoginFiles = new[]
                     {
                     "ChayKhiLoginBiLoi.bat",
                     "ChayKhiLoginBiLoi_QuocTe.bat",
@@ -154,13 +154,13 @@ namespace AutoUpdate_LanlaLia
                     "YulgangLogin_New.exe",
                     "YulgangLogin_Old.exe",
                 };
-                    foreach (var ff in ffs)
+                    foreach (var fileName in oldLoginFiles)
                     {
-                        var fi = $@"{subPath}\{ff}";
-                        if (File.Exists(fi))
+                        var path = $@"{subPath}\{fileName}";
+                        if (File.Exists(path))
                         {
-                            File.Delete(fi);
-                            Console.WriteLine($"Remove File: {fi}");
+                            File.Delete(path);
+                            Console.WriteLine($"Remove File: {path}");
                             Thread.Sleep(500);
                         }
                         Thread.Sleep(100);
