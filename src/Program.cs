@@ -6,8 +6,6 @@ using System.Net;
 using System.Threading;
 using System.Windows.Forms;
 
-#pragma warning disable CS0168
-
 namespace AutoUpdate_LanlaLia
 {
     static class Program
@@ -191,7 +189,7 @@ namespace AutoUpdate_LanlaLia
                 ///Start Client
                 StartClient(Environment.GetCommandLineArgs());
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 StartClient(Environment.GetCommandLineArgs());
             }
@@ -212,7 +210,7 @@ namespace AutoUpdate_LanlaLia
                     tcp.EndConnect(ar);
                     return true;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     return false;
                 }
