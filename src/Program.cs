@@ -37,7 +37,7 @@ namespace AutoUpdate_LanlaLia
         {
             try
             {
-                subPath = Path.GetFullPath(System.IO.Path.Combine(Application.StartupPath, "..\\"));
+                subPath = Path.GetFullPath(Path.Combine(Application.StartupPath, "..\\"));
                 Console.WriteLine($"subPath: {subPath}");
                 var isGlobal = !CheckConnectToHost(UrlUpdate.Replace("http://", "").Replace("https://", ""));
                 if (isGlobal)
@@ -221,7 +221,7 @@ namespace AutoUpdate_LanlaLia
         {
             //Nếu chương trình hiện tại không phải là YGOnline.exe và tồn tại YGOnline.exe trong thư mục chương trình thì chạy nó
             if (AppDomain.CurrentDomain.FriendlyName != "YGOnline.exe" &&
-                File.Exists(Application.StartupPath + "\\\\YGOnline.exe"))
+                File.Exists(Application.StartupPath + "\\YGOnline.exe"))
             {
                 Directory.SetCurrentDirectory(Application.StartupPath);
                 var lists = new System.Collections.Generic.List<string>(arguments);
@@ -257,12 +257,12 @@ namespace AutoUpdate_LanlaLia
         {
             if (e.Error != null)
             {
-                Console.WriteLine($"Failed -- Download Error.");
+                Console.WriteLine("Failed -- Download Error.");
                 UpdateStatus = 1;
             }
             else
             {
-                Console.WriteLine($"Success -- Update YulgangLogin!");
+                Console.WriteLine("Success -- Update YulgangLogin!");
                 UpdateStatus = 2;
             }
         }
